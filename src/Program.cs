@@ -27,13 +27,20 @@ namespace LegoUniverse
             string targetPath = System.Reflection.Assembly.GetEntryAssembly().Location;
             string shortcutPath = Path.Combine(desktop, "Lego Universe.lnk");
 
-            dynamic wshShell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
-            dynamic link = wshShell.CreateShortcut(shortcutPath);
-            link.TargetPath = targetPath;
-            link.WorkingDirectory = Path.GetDirectoryName(targetPath);
-            link.Save();
-            System.Runtime.InteropServices.Marshal.FinalReleaseComObject(link);
-            System.Runtime.InteropServices.Marshal.FinalReleaseComObject(wshShell);
+            try
+            {
+                dynamic wshShell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+                dynamic link = wshShell.CreateShortcut(shortcutPath);
+                link.TargetPath = targetPath;
+                link.WorkingDirectory = Path.GetDirectoryName(targetPath);
+                link.Save();
+                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(link);
+                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(wshShell);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Error creating shortcut: " + ex.Message);
+            }
 
             // Sets DPI awareness
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers"))
@@ -124,8 +131,9 @@ namespace LegoUniverse
         // Searches for updates using the Public API with a progress bar.
         static void Update()
         {
-            string versionApiUrl = "https://updates.example/api?get=CheckLatestVersion";
-            string cdnApiUrl = "https://updates.example/api?get=DownloadVersion&id=";
+            string apiUrl = Environment.GetEnvironmentVariable("LEGOUNIVERSE_API") ?? "https://updates.example/api";
+            string versionApiUrl = apiUrl + "?get=CheckLatestVersion";
+            string cdnApiUrl = apiUrl + "?get=DownloadVersion&id=";
             int clientVersion = 11;  // Client updater's version
 
             // Force TLS 1.2
@@ -234,6 +242,7 @@ namespace LegoUniverse
             public void UpdateMessage(string newMessage)
             {
                 messageLabel.Text = newMessage;
+                Application.DoEvents();
             }
         }
     }
