@@ -141,8 +141,16 @@ namespace LegoUniverse
 
             using (HttpClient httpClient = new HttpClient { Timeout = TimeSpan.FromMinutes(30) })
             {
-                int serverVersion = int.Parse(httpClient.GetStringAsync(versionApiUrl).Result.Trim());
-                Console.WriteLine($"Latest server version: {serverVersion}");
+                int serverVersion = clientVersion;
+                try
+                {
+                    serverVersion = int.Parse(httpClient.GetStringAsync(versionApiUrl).Result.Trim());
+                    Console.WriteLine($"Latest server version: {serverVersion}");
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("Error checking for updates: " + ex.Message);
+                }
 
                 if (clientVersion == serverVersion)
                 {
@@ -173,7 +181,11 @@ namespace LegoUniverse
                                 {
                                     foreach (var entry in archive.Entries)
                                     {
-                                        string destinationPath = Path.Combine(baseDirectory, entry.FullName);
+                                        string destinationPath = Path.GetFullPath(Path.Combine(baseDirectory, entry.FullName));
+                                        if (!destinationPath.StartsWith(Path.GetFullPath(baseDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                                        {
+                                            throw new IOException("Archive entry is outside the game folder: " + entry.FullName);
+                                        }
                                         if (!string.IsNullOrEmpty(entry.Name))
                                         {
                                             Directory.CreateDirectory(Path.GetDirectoryName(destinationPath));
@@ -191,6 +203,7 @@ namespace LegoUniverse
                             {
                                 progressForm.UpdateMessage($"Failed to install version {version}... Try again later...");
                                 success = false;
+                                break;
                             }
                         }
                         catch (Exception ex)

@@ -89,6 +89,21 @@ namespace LegoUniverse.Tests
         }
 
         [Fact]
+        public void ServerOfflineStartsClient()
+        {
+            File.Copy(ClientStandIn, Path.Combine(game, "client.exe"));
+            File.Copy(Path.Combine(BuildDir, "legouniverse.exe"), Path.Combine(game, "legouniverse.exe"));
+
+            Process launcher = Mono("legouniverse.exe", game, "http://127.0.0.1:1/api");
+            string output = launcher.StandardOutput.ReadToEnd();
+            launcher.WaitForExit();
+
+            Assert.Equal(0, launcher.ExitCode);
+            Assert.Contains("Error checking for updates: ", output);
+            Assert.Equal("client.exe\n", StartedLog());
+        }
+
+        [Fact]
         public void UpdateInstallsNewerVersionsInOrderAndRestarts()
         {
             Write(Path.Combine(versions, "12", "res", "a.txt"), "12");
@@ -132,7 +147,7 @@ namespace LegoUniverse.Tests
             var (exitCode, _) = RunLauncher("launcher.exe");
 
             Assert.Equal(0, exitCode);
-            Assert.True(File.Exists(Path.Combine(game, "legouniverse_new.exe")));
+            Assert.False(File.Exists(Path.Combine(game, "legouniverse_new.exe")));
             Assert.False(File.Exists(Path.Combine(game, "legouniverse.exe.tmp")));
             Assert.All(legacyFiles, file => Assert.True(File.Exists(Path.Combine(game, file))));
             Assert.Equal("legouniverse.exe\n", StartedLog());
