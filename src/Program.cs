@@ -179,10 +179,11 @@ namespace LegoUniverse
                                 Console.WriteLine($"Downloading version {version}");
                                 using (ZipArchive archive = new ZipArchive(response.Content.ReadAsStreamAsync().Result))
                                 {
+                                    string gameDirectory = Path.GetFullPath(baseDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                                     foreach (var entry in archive.Entries)
                                     {
                                         string destinationPath = Path.GetFullPath(Path.Combine(baseDirectory, entry.FullName));
-                                        if (!destinationPath.StartsWith(Path.GetFullPath(baseDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                                        if (!destinationPath.StartsWith(gameDirectory, StringComparison.Ordinal))
                                         {
                                             throw new IOException("Archive entry is outside the game folder: " + entry.FullName);
                                         }
