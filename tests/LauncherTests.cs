@@ -30,9 +30,17 @@ namespace LegoUniverse.Tests
             return Process.Start(startInfo);
         }
 
-        (int exitCode, string output) RunLauncher(string launcherName)
+        (int exitCode, string output) Launch(string launcherName, string api)
         {
             File.Copy(Path.Combine(BuildDir, "legouniverse.exe"), Path.Combine(game, launcherName));
+            Process launcher = Mono(launcherName, game, api);
+            string output = launcher.StandardOutput.ReadToEnd();
+            launcher.WaitForExit();
+            return (launcher.ExitCode, output);
+        }
+
+        (int exitCode, string output) RunLauncher(string launcherName)
+        {
             var port = new TcpListener(IPAddress.Loopback, 0);
             port.Start();
             string prefix = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
@@ -42,10 +50,7 @@ namespace LegoUniverse.Tests
                 server.StandardOutput.ReadLine();
                 try
                 {
-                    Process launcher = Mono(launcherName, game, prefix + "api");
-                    string output = launcher.StandardOutput.ReadToEnd();
-                    launcher.WaitForExit();
-                    return (launcher.ExitCode, output);
+                    return Launch(launcherName, prefix + "api");
                 }
                 finally
                 {
@@ -92,13 +97,10 @@ namespace LegoUniverse.Tests
         public void ServerOfflineStartsClient()
         {
             File.Copy(ClientStandIn, Path.Combine(game, "client.exe"));
-            File.Copy(Path.Combine(BuildDir, "legouniverse.exe"), Path.Combine(game, "legouniverse.exe"));
 
-            Process launcher = Mono("legouniverse.exe", game, "http://127.0.0.1:1/api");
-            string output = launcher.StandardOutput.ReadToEnd();
-            launcher.WaitForExit();
+            var (exitCode, output) = Launch("legouniverse.exe", "http://127.0.0.1:1/api");
 
-            Assert.Equal(0, launcher.ExitCode);
+            Assert.Equal(0, exitCode);
             Assert.Contains("Error checking for updates: ", output);
             Assert.Equal("client.exe\n", StartedLog());
         }
